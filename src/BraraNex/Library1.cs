@@ -19,7 +19,6 @@ namespace BraraNex
                 using (SqlConnection connection = new SqlConnection(connectionString))
                 {
                     connection.Open();
-                    OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
                     FileInfo excelFile_email = new FileInfo(CimahWorkingFile);
                     using (ExcelPackage package_email = new ExcelPackage(excelFile_email))
                     {               

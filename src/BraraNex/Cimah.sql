@@ -1,0 +1,20 @@
+CREATE TABLE Cimah (
+    Serial_Number INTEGER,
+    Request_Number TEXT,
+    Resolution_Number TEXT,
+    Identity_Type TEXT,
+    Identity_Number TEXT,
+    Nationality TEXT,
+    Request_Type TEXT,
+    Amount TEXT,
+    Previous_Request_Number TEXT,
+    Blocking_Status TEXT,
+    Time_Of_Sending_The_Request TEXT,
+    Name TEXT,
+    Unified_Number TEXT,
+    ID_No TEXT,
+    Customer_Ref_No TEXT,
+    Notes TEXT,
+    Final_Status TEXT,
+    File_Date TEXT DEFAULT CURRENT_DATE
+);
