@@ -17,6 +17,7 @@ namespace BraraNex.Tests
         private const string Table = "Cimah";
         private readonly string folder;
         private readonly string db;
+        private readonly string connectionString;
         private readonly string log;
         private readonly string unifiedCsv;
         private readonly string identityCsv;
@@ -28,6 +29,7 @@ namespace BraraNex.Tests
             folder = Path.Combine(Path.GetTempPath(), "BraraNex-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             db = Path.Combine(folder, "Cimah");
+            connectionString = "Server=" + Server + "; Database=" + db + "; Integrated Security=true";
             log = Path.Combine(folder, "log.txt");
             unifiedCsv = Path.Combine(folder, "Unified.csv");
             identityCsv = Path.Combine(folder, "Identity.csv");
@@ -82,7 +84,7 @@ namespace BraraNex.Tests
 
         private void Execute(string sql)
         {
-            using (SqlConnection connection = new SqlConnection("Server=" + Server + "; Database=" + db + "; Integrated Security=true"))
+            using (SqlConnection connection = new SqlConnection(connectionString))
             {
                 connection.Open();
                 using (SqlCommand command = new SqlCommand(sql, connection))
@@ -95,7 +97,7 @@ namespace BraraNex.Tests
         private List<string> Query(string column)
         {
             DataTable table = new DataTable();
-            using (SqlConnection connection = new SqlConnection("Server=" + Server + "; Database=" + db + "; Integrated Security=true"))
+            using (SqlConnection connection = new SqlConnection(connectionString))
             {
                 connection.Open();
                 using (SqlCommand command = new SqlCommand("SELECT " + column + " FROM Cimah ORDER BY Serial_Number", connection))
