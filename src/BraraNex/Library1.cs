@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Data.SqlClient;
 using OfficeOpenXml;
-using System.Data.SqlClient;
 using System.Data;
 using ClosedXML.Excel;
 
@@ -66,7 +65,7 @@ namespace BraraNex
                                 }
                                 catch (Exception ex)
                                 {
-                                    Time_Of_Sending_The_Request = ((DateTime)worksheet.Cells[row, 10].Value).ToString(); ;
+                                    Time_Of_Sending_The_Request = ((DateTime)worksheet.Cells[row, 10].Value).ToString();
                                 }
 
                                 string Name = (string)worksheet.Cells[row, 11].Value;                    //الاسم
