@@ -41,7 +41,7 @@ namespace BraraNex
                                 {
                                     Identity_Number = (string)worksheet.Cells[row, 4].Value;            //رقم الهوية
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {                                  
                                     Identity_Number = ((double)worksheet.Cells[row, 4].Value).ToString();
                                 }
@@ -52,7 +52,7 @@ namespace BraraNex
                                 {
                                     Amount = (string)worksheet.Cells[row, 7].Value;           //المبلغ
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
                                     Amount = ((double)worksheet.Cells[row, 7].Value).ToString();
                                 }
@@ -63,23 +63,20 @@ namespace BraraNex
                                 {
                                     Time_Of_Sending_The_Request = (string)worksheet.Cells[row, 10].Value;           //وقت ارسال الطلب
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
                                     Time_Of_Sending_The_Request = ((DateTime)worksheet.Cells[row, 10].Value).ToString();
                                 }
 
                                 string Name = (string)worksheet.Cells[row, 11].Value;                    //الاسم
                                 string Unified_Number;                                                   //رقم الأحكام
-                                bool check = true;
                                 try
                                 {
                                     Unified_Number = (string)worksheet.Cells[row, 12].Value;           //رقم الأحكام
-                                    check = true;
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
                                     Unified_Number = ((double)worksheet.Cells[row, 12].Value).ToString();              //رقم الأحكام
-                                    check = false;
                                 }
                                 try
                                 {      
