@@ -18,10 +18,10 @@ namespace BraraNex
                 using (SqlConnection connection = new SqlConnection(connectionString))
                 {
                     connection.Open();
-                    FileInfo excelFile_email = new FileInfo(CimahWorkingFile);
-                    using (ExcelPackage package_email = new ExcelPackage(excelFile_email))
+                    FileInfo excelFile = new FileInfo(CimahWorkingFile);
+                    using (ExcelPackage package = new ExcelPackage(excelFile))
                     {               
-                        ExcelWorksheet worksheet = package_email.Workbook.Worksheets[0];
+                        ExcelWorksheet worksheet = package.Workbook.Worksheets[0];
                         int count = 1;
                         for (int row = 1; row <= worksheet.Dimension.End.Row; row++)
                         {
