@@ -114,8 +114,7 @@ namespace BraraNex
                                     }
                                 }
                                 
-                                string check_unified;
-                                check_unified = "null";
+                                string check_unified = "null";
                                 if (Unified_Number != null)
                                 {
                                     try
@@ -127,11 +126,9 @@ namespace BraraNex
                                         Console.WriteLine("Unified_Number--------:" + Unified_Number);
                                     }
                                 }
-                                string check_Identity_Number;
-                                check_Identity_Number = "0";
+                                string check_Identity_Number = "0";
                                 if (Identity_Number == null)
                                 {
-                                    check_Identity_Number = "0";
                                     Identity_Number = "Identity_Number";
                                 }
                                 else { check_Identity_Number = Identity_Number.Substring(0, 1); }
